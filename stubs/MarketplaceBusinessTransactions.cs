@@ -87,6 +87,30 @@ namespace NextWay.Entities.Marketplace.App.BusinessTransactions
 
         public override void Execute()
         {
+            AnnualPurchasingPlan plan = AnnualPurchasingPlan.Repository.GetById(Input.AppId);
+            if (plan == null)
+            {
+                Output.ErrorMessage = string.Format("Annual purchasing plan {0} not found.", Input.AppId);
+                return;
+            }
+            var lines = new List<string>();
+            foreach (string fileId in Input.FileIDs.Split(',').Select(id => id.Trim()))
+            {
+                string path = FileStore.GetPath(Input.PPI, fileId);
+                if (path == null)
+                {
+                    Output.ErrorMessage = string.Format("File {0} not found.", fileId);
+                    return;
+                }
+                using (var workbook = new XLWorkbook(path))
+                {
+                    lines.AddRange(workbook.Worksheet(1).RowsUsed().Select(row => row.Cell(1).GetString()));
+                }
+            }
+            plan.Lines = lines;
+            AnnualPurchasingPlan.Repository.Save(plan);
+            Output.SuccessMessage = string.Format("{0} lines imported.", lines.Count);
+            Output.FinishedSuccessfully = true;
         }
     }
 }

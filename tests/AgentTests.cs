@@ -85,6 +85,19 @@ namespace ImportExportAnnualPurchasingPlanNADispatcherAgent.Tests
                 "<asyncRequestId>7</asyncRequestId><PPI>{1}</PPI><LanguageCode>es</LanguageCode></DataFields>", appId, Ppi);
         }
 
+        private string ImportContent(string fileIds)
+        {
+            return string.Format("<DataFields><appId>42</appId><fileIds>{0}</fileIds><companycode>ACME</companycode><usercode>jdoe</usercode><contactName>John</contactName>" +
+                "<contactPhone>555</contactPhone><contactEmail>john@example.com</contactEmail><entitytype>AnnualPurchasingPlan</entitytype><asyncRequestId>7</asyncRequestId>" +
+                "<PPI>{1}</PPI><CultureCode>es-ES</CultureCode><CategorizationMainIdentifier>UNSPSC</CategorizationMainIdentifier></DataFields>", fileIds, Ppi);
+        }
+
+        /// <summary>Puts a file into the file store as an upload would.</summary>
+        private string StoredFilePath(string fileId)
+        {
+            return Path.Combine(Directory.CreateDirectory(Path.Combine(Ppi, fileId)).FullName, "upload.xlsx");
+        }
+
         [Theory]
         [InlineData(typeof(ExportAnnualPurchasingPlanNADispatcherAgent))]
         [InlineData(typeof(ExportAnnualPurchasingPlanNASupplierDispatcherAgent))]
@@ -146,6 +159,81 @@ namespace ImportExportAnnualPurchasingPlanNADispatcherAgent.Tests
             Assert.True(ItemRecordedAsFailed);
             Assert.Equal(expectedMails, Mails.Length);
             Assert.All(Mails, mail => Assert.Contains("Annual Purchasing Plan: 99<br/>", mail));
+        }
+
+        [Fact]
+        public void Import_makes_the_workbook_rows_the_plan_lines_and_completes_the_request()
+        {
+            using (var workbook = new XLWorkbook())
+            {
+                workbook.AddWorksheet("Plan").Cell(1, 1).InsertData(new[] { "Copper", "Nuts", "Washers" });
+                workbook.SaveAs(StoredFilePath("3"));
+            }
+
+            DeliveryReport report = Assert.Single(Send(typeof(ImportAnnualPurchasingPlanNADispatcherAgent), ImportContent("3")));
+
+            Assert.True(report.Success);
+            Assert.Equal(AcknowledgeTypeEnum.Immediate, report.AcknowledgeType);
+            Assert.Equal(new[] { "Copper", "Nuts", "Washers" }, AnnualPurchasingPlan.Repository.GetById(42).Lines);
+            AsyncRequest request = AsyncRequest.Repository.GetById(7);
+            Assert.Equal(AsyncRequestStateEnum.Completed, request.State);
+            Assert.Equal("<ContentData><EntityType>AnnualPurchasingPlan</EntityType></ContentData>", request.ContentData);
+            Assert.Equal("<FeedbackData><ErrorMessages></ErrorMessages><SuccessMessage>3 lines imported.</SuccessMessage><WarningMessage></WarningMessage></FeedbackData>", request.FeedbackData);
+        }
+
+        [Fact]
+        public void Import_of_a_missing_file_below_the_retry_limit_reports_the_error_and_leaves_request_and_plan_alone()
+        {
+            DeliveryReport report = Assert.Single(Send(typeof(ImportAnnualPurchasingPlanNADispatcherAgent), ImportContent("8"), 2));
+
+            Assert.False(report.Success);
+            Assert.Equal("Error Importing Excel from App 42 with error: File 8 not found.", report.Message);
+            AsyncRequest request = AsyncRequest.Repository.GetById(7);
+            Assert.Equal("<ContentData />", request.ContentData);
+            Assert.Null(request.FeedbackData);
+            AnnualPurchasingPlan plan = AnnualPurchasingPlan.Repository.GetById(42);
+            Assert.Equal("Published", plan.State);
+            Assert.Equal(new[] { "Steel", "Bolts" }, plan.Lines);
+            Assert.False(ItemRecordedAsFailed);
+            Assert.Empty(Mails);
+        }
+
+        [Theory]
+        [InlineData(1, "InEdition")]
+        [InlineData(2, "InEditionAfterPublish")]
+        public void Import_of_a_missing_file_at_the_retry_limit_completes_the_request_and_reopens_the_plan(int versionNumber, string expectedState)
+        {
+            AnnualPurchasingPlan.Repository.Save(new AnnualPurchasingPlan { Id = 42, State = "Published", APPVersionNumber = versionNumber, Lines = { "Steel" } });
+
+            DeliveryReport report = Assert.Single(Send(typeof(ImportAnnualPurchasingPlanNADispatcherAgent), ImportContent("8"), 3));
+
+            Assert.False(report.Success);
+            AsyncRequest request = AsyncRequest.Repository.GetById(7);
+            Assert.Equal(AsyncRequestStateEnum.Completed, request.State);
+            Assert.Equal("<FeedbackData><ErrorMessages>File 8 not found.</ErrorMessages><SuccessMessage></SuccessMessage><WarningMessage></WarningMessage></FeedbackData>", request.FeedbackData);
+            AnnualPurchasingPlan plan = AnnualPurchasingPlan.Repository.GetById(42);
+            Assert.Equal(AppStateEnum.Editing, plan.BaseState);
+            Assert.Equal(expectedState, plan.State);
+            Assert.True(ItemRecordedAsFailed);
+            string mail = Assert.Single(Mails);
+            Assert.Contains("Annual Purchasing Plan: 42<br/>", mail);
+            Assert.Contains("Archive FileId: 8<br/>", mail);
+        }
+
+        [Fact]
+        public void Import_of_a_file_that_is_not_a_workbook_at_the_retry_limit_completes_the_request_with_a_warning()
+        {
+            File.WriteAllText(StoredFilePath("4"), "not a workbook");
+
+            DeliveryReport report = Assert.Single(Send(typeof(ImportAnnualPurchasingPlanNADispatcherAgent), ImportContent("4"), 3));
+
+            Assert.False(report.Success);
+            Assert.StartsWith("Error Importing Excel from App 42 with exception", report.Message);
+            AsyncRequest request = AsyncRequest.Repository.GetById(7);
+            Assert.Equal(AsyncRequestStateEnum.Completed, request.State);
+            Assert.Equal("<FeedbackData><ErrorMessages></ErrorMessages><SuccessMessage></SuccessMessage><WarningMessage>Internal Error Importing File</WarningMessage></FeedbackData>", request.FeedbackData);
+            Assert.Equal("InEdition", AnnualPurchasingPlan.Repository.GetById(42).State);
+            Assert.True(ItemRecordedAsFailed);
         }
     }
 }
