@@ -9,12 +9,11 @@ namespace NextWay.Services.Community.Contracts.Administration
 {
     public class SendSystemNotificationRequestMessage
     {
+        // The stand-in sends every notification as the settings say, whoever asks for it.
         public SendSystemNotificationRequestMessage(RequestMessageInfo requestMessageInfo)
         {
-            RequestMessageInfo = requestMessageInfo;
         }
 
-        public RequestMessageInfo RequestMessageInfo { get; }
         public string MessageSubject { get; set; }
         public string MessageBody { get; set; }
     }
