@@ -82,6 +82,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
 
             using (var exportBuiltupRFQBusinessTransaction = new ExportAnnualPurchasingPlanNABusinessTransaction(applicationInfo, sessionInfo, new ProcessInfo()))
             {
+                bool maxRetryRecorded = false;
                 try
                 {
                     exportBuiltupRFQBusinessTransaction.Input = new ExportAnnualPurchasingPlanNABusinessTransactionInput()
@@ -95,10 +96,10 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                     };
                     exportBuiltupRFQBusinessTransaction.Execute();
 
-                    // Values are inserted without XML escaping, so a file name containing "<" or
-                    // "&" yields content that may not parse as XML later.
-                    string content = string.Format("<ContentData><ExportedFileId>{0}</ExportedFileId><ExportedFileName>{1}</ExportedFileName></ContentData>", exportBuiltupRFQBusinessTransaction.Output.ExportedFileId, exportBuiltupRFQBusinessTransaction.Output.ExportedFileName);
-                    string feedback = string.Format("<FeedbackData><ErrorMessages>{0}</ErrorMessages></FeedbackData>", exportBuiltupRFQBusinessTransaction.Output.ErrorMessage);
+                    // The file name and error message are XML-escaped, so a "<" or "&" in them
+                    // still yields content that parses as XML later.
+                    string content = string.Format("<ContentData><ExportedFileId>{0}</ExportedFileId><ExportedFileName>{1}</ExportedFileName></ContentData>", exportBuiltupRFQBusinessTransaction.Output.ExportedFileId, System.Security.SecurityElement.Escape(exportBuiltupRFQBusinessTransaction.Output.ExportedFileName));
+                    string feedback = string.Format("<FeedbackData><ErrorMessages>{0}</ErrorMessages></FeedbackData>", System.Security.SecurityElement.Escape(exportBuiltupRFQBusinessTransaction.Output.ErrorMessage));
 
                     #region Copy paths to AsyncRequest
                     // The request is marked Executed and saved whether or not the export
@@ -124,6 +125,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                         if (item.RetryCounter >= MaxNumberOfRetries)
                         {
                             InsertOutboxErrorMaxRetry(item);
+                            maxRetryRecorded = true;
                             SendSystemNotification(usercode, companycode, appId.ToString());
                         }
                         #endregion
@@ -133,10 +135,19 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                         AddSuccessToDeliveryReportList(deliveryReportList, communicationAddress, AcknowledgeTypeEnum.Delivered);
                     }
                 }
-                catch (Exception)
+                // Once the failure at the retry limit is recorded, an exception from the
+                // notification leaves SendItem instead of recording it again. Any other exception
+                // is written to the request too, so the request does not stay pending.
+                catch (Exception) when (!maxRetryRecorded)
                 {
                     string error = string.Format("Error Exporting Excel from App{0}", appId.ToString());
                     AddErrorsToDeliveryReportList(deliveryReportList, communicationAddress, error);
+                    if (asyncRequest != null)
+                    {
+                        asyncRequest.FeedbackData = string.Format("<FeedbackData><ErrorMessages>{0}</ErrorMessages></FeedbackData>", error);
+                        asyncRequest.State = AsyncRequestStateEnum.Executed;
+                        AsyncRequestGenerated.Repository.Save(asyncRequest);
+                    }
 
                     #region Check if it has been retried the maximum number of times
                     if (item.RetryCounter >= MaxNumberOfRetries)

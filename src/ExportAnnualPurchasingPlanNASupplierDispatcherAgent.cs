@@ -81,6 +81,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
 
             using (var exportBuiltupRFQBusinessTransaction = new ExportAnnualPurchasingPlanNASupplierBusinessTransaction(applicationInfo, sessionInfo, new ProcessInfo()))
             {
+                bool maxRetryRecorded = false;
                 try
                 {
                     exportBuiltupRFQBusinessTransaction.Input = new ExportAnnualPurchasingPlanNASupplierBusinessTransactionInput()
@@ -94,10 +95,10 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                     };
                     exportBuiltupRFQBusinessTransaction.Execute();
 
-                    // Output values are written into the XML text unescaped; a file name with "<"
-                    // or "&" makes the stored content malformed.
-                    string content = string.Format("<ContentData><ExportedFileId>{0}</ExportedFileId><ExportedFileName>{1}</ExportedFileName></ContentData>", exportBuiltupRFQBusinessTransaction.Output.ExportedFileId, exportBuiltupRFQBusinessTransaction.Output.ExportedFileName);
-                    string feedback = string.Format("<FeedbackData><ErrorMessages>{0}</ErrorMessages></FeedbackData>", exportBuiltupRFQBusinessTransaction.Output.ErrorMessage);
+                    // Output text is XML-escaped before it is written, so a file name with "<" or
+                    // "&" keeps the stored content well-formed.
+                    string content = string.Format("<ContentData><ExportedFileId>{0}</ExportedFileId><ExportedFileName>{1}</ExportedFileName></ContentData>", exportBuiltupRFQBusinessTransaction.Output.ExportedFileId, System.Security.SecurityElement.Escape(exportBuiltupRFQBusinessTransaction.Output.ExportedFileName));
+                    string feedback = string.Format("<FeedbackData><ErrorMessages>{0}</ErrorMessages></FeedbackData>", System.Security.SecurityElement.Escape(exportBuiltupRFQBusinessTransaction.Output.ErrorMessage));
 
                     #region Copy paths to AsyncRequest
                     // The request is always stored as Executed once the transaction returns, even
@@ -123,6 +124,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                         if (item.RetryCounter >= MaxNumberOfRetries)
                         {
                             InsertOutboxErrorMaxRetry(item);
+                            maxRetryRecorded = true;
                             SendSystemNotification(usercode, companycode, appId.ToString());
                         }
                         #endregion
@@ -132,10 +134,19 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                         AddSuccessToDeliveryReportList(deliveryReportList, communicationAddress, AcknowledgeTypeEnum.Delivered);
                     }
                 }
-                catch (Exception)
+                // Once the failure at the retry limit is recorded, an exception from the
+                // notification leaves SendItem instead of recording it again. Any other exception
+                // is written to the request too, so the request does not stay pending.
+                catch (Exception) when (!maxRetryRecorded)
                 {
                     string error = string.Format("Error Exporting Excel from App{0}", appId.ToString());
                     AddErrorsToDeliveryReportList(deliveryReportList, communicationAddress, error);
+                    if (asyncRequest != null)
+                    {
+                        asyncRequest.FeedbackData = string.Format("<FeedbackData><ErrorMessages>{0}</ErrorMessages></FeedbackData>", error);
+                        asyncRequest.State = AsyncRequestStateEnum.Executed;
+                        AsyncRequestGenerated.Repository.Save(asyncRequest);
+                    }
 
                     #region Check if it has been retried the maximum number of times
                     if (item.RetryCounter >= MaxNumberOfRetries)
