@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
+using System.Security;
 using System.Xml;
 
 namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispatcherAgent
@@ -79,6 +80,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                 };
 
                 st = new ImportAnnualPurchasingPlanNABusinessTransaction(ai, si, new ProcessInfo());
+                bool maxRetryRecorded = false;
 
                 try
                 {
@@ -125,6 +127,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                             UpdateAsyncRequest(st.Output.ErrorMessage, st.Output.SuccessMessage, st.Output.WarningMessage, entityType, asyncRequestId);
                             ChangeAPPState(appId);
                             InsertOutboxErrorMaxRetry(item);
+                            maxRetryRecorded = true;
                             SendSystemNotification(userCode, companyCode, appId.ToString(), fileId);
                         }
 
@@ -139,7 +142,9 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
 
 
                 }
-                catch (Exception ex)
+                // Once the failure at the retry limit is recorded, an exception from the
+                // notification leaves SendItem instead of recording it again.
+                catch (Exception ex) when (!maxRetryRecorded)
                 {
                     AddErrorsToDeliveryReportList(lstDeliveryReport, recipient, string.Format("Error Importing Excel from App {0} with exception{1}", appId.ToString(), ex.ToString()));
                     if (item.RetryCounter >= MaxNumberOfRetries)
@@ -181,17 +186,17 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                 {
                     app.State = "InEditionAfterPublish";
                 }
+                AnnualPurchasingPlan.Repository.Save(app);
             }
-            AnnualPurchasingPlan.Repository.Save(app);
         }
 
         private void UpdateAsyncRequest(string errorMessage, string successMessage, string warningMessage, string entityType, long asyncRequestId)
         {
             var asyncRequest = AsyncRequest.Repository.GetById(asyncRequestId);
-            // The messages are formatted into the XML as they are, without escaping. Any earlier
+            // The messages are XML-escaped before they are formatted into the XML. Any earlier
             // FeedbackData is replaced.
             var newfeedbackData = string.Format("<FeedbackData><ErrorMessages>{0}</ErrorMessages><SuccessMessage>{1}</SuccessMessage><WarningMessage>{2}</WarningMessage></FeedbackData>",
-                errorMessage, successMessage, warningMessage);
+                SecurityElement.Escape(errorMessage), SecurityElement.Escape(successMessage), SecurityElement.Escape(warningMessage));
             // ContentData is overwritten so it keeps only the entity type.
             string contentData = string.Format("<ContentData><EntityType>{0}</EntityType></ContentData>", entityType);
           
