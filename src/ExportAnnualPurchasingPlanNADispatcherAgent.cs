@@ -53,11 +53,11 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
             // Each value is read as InnerXml, so escaped characters stay escaped, e.g. "A&amp;B"
             // is passed on as is rather than as "A&B".
             long appId = long.Parse(xmlContent["DataFields"]["appId"].InnerXml);
-            string companycode = (string)xmlContent["DataFields"]["companycode"].InnerXml;
-            string usercode = (string)xmlContent["DataFields"]["usercode"].InnerXml;
-            string entitytype = (string)xmlContent["DataFields"]["entitytype"].InnerXml;
+            string companycode = xmlContent["DataFields"]["companycode"].InnerXml;
+            string usercode = xmlContent["DataFields"]["usercode"].InnerXml;
+            string entitytype = xmlContent["DataFields"]["entitytype"].InnerXml;
             long asyncRequestId = long.Parse(xmlContent["DataFields"]["asyncRequestId"].InnerXml);
-            string ppi = (string)xmlContent["DataFields"]["PPI"].InnerXml;
+            string ppi = xmlContent["DataFields"]["PPI"].InnerXml;
             string languageCode = xmlContent["DataFields"]["LanguageCode"].InnerXml;
 
             // Getting Async Request
