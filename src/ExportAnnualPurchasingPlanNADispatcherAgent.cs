@@ -80,12 +80,12 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                 LoggedCompanyCode = companycode
             };
 
-            using (var exportBuiltupRFQBusinessTransaction = new ExportAnnualPurchasingPlanNABusinessTransaction(applicationInfo, sessionInfo, new ProcessInfo()))
+            using (var exportBusinessTransaction = new ExportAnnualPurchasingPlanNABusinessTransaction(applicationInfo, sessionInfo, new ProcessInfo()))
             {
                 bool maxRetryRecorded = false;
                 try
                 {
-                    exportBuiltupRFQBusinessTransaction.Input = new ExportAnnualPurchasingPlanNABusinessTransactionInput()
+                    exportBusinessTransaction.Input = new ExportAnnualPurchasingPlanNABusinessTransactionInput()
                     {
                         EntityType = entitytype,
                         AppId = appId,
@@ -94,12 +94,12 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                         PPI = ppi,
                         LanguageCode = languageCode
                     };
-                    exportBuiltupRFQBusinessTransaction.Execute();
+                    exportBusinessTransaction.Execute();
 
                     // The file name and error message are XML-escaped, so a "<" or "&" in them
                     // still yields content that parses as XML later.
-                    string content = string.Format("<ContentData><ExportedFileId>{0}</ExportedFileId><ExportedFileName>{1}</ExportedFileName></ContentData>", exportBuiltupRFQBusinessTransaction.Output.ExportedFileId, System.Security.SecurityElement.Escape(exportBuiltupRFQBusinessTransaction.Output.ExportedFileName));
-                    string feedback = string.Format("<FeedbackData><ErrorMessages>{0}</ErrorMessages></FeedbackData>", System.Security.SecurityElement.Escape(exportBuiltupRFQBusinessTransaction.Output.ErrorMessage));
+                    string content = string.Format("<ContentData><ExportedFileId>{0}</ExportedFileId><ExportedFileName>{1}</ExportedFileName></ContentData>", exportBusinessTransaction.Output.ExportedFileId, System.Security.SecurityElement.Escape(exportBusinessTransaction.Output.ExportedFileName));
+                    string feedback = string.Format("<FeedbackData><ErrorMessages>{0}</ErrorMessages></FeedbackData>", System.Security.SecurityElement.Escape(exportBusinessTransaction.Output.ErrorMessage));
 
                     #region Copy paths to AsyncRequest
                     // The request is marked Executed and saved whether or not the export
@@ -113,7 +113,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
 
                     // The delivery report is an error in both the unsuccessful and the exception
                     // path, which lets the outbox retry the item until the retry limit.
-                    if (!exportBuiltupRFQBusinessTransaction.Output.FinishedSuccessfully)
+                    if (!exportBusinessTransaction.Output.FinishedSuccessfully)
                     {
                         string error = string.Format("Error Exporting Excel from App{0}", appId.ToString());
                         AddErrorsToDeliveryReportList(deliveryReportList, communicationAddress, error);
@@ -163,7 +163,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
             return deliveryReportList;
         }
 
-        #region SentSystemNotification
+        #region SendSystemNotification
         private void SendSystemNotification(string userCode, string companyCode, string appId)
         {
             // Notifications are sent only when the setting exists and parses as true; a present

@@ -79,12 +79,12 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                 LanguageCode = languageCode // Ignore current localization configuration and get the strings in the received language code
             };
 
-            using (var exportBuiltupRFQBusinessTransaction = new ExportAnnualPurchasingPlanNASupplierBusinessTransaction(applicationInfo, sessionInfo, new ProcessInfo()))
+            using (var exportBusinessTransaction = new ExportAnnualPurchasingPlanNASupplierBusinessTransaction(applicationInfo, sessionInfo, new ProcessInfo()))
             {
                 bool maxRetryRecorded = false;
                 try
                 {
-                    exportBuiltupRFQBusinessTransaction.Input = new ExportAnnualPurchasingPlanNASupplierBusinessTransactionInput()
+                    exportBusinessTransaction.Input = new ExportAnnualPurchasingPlanNASupplierBusinessTransactionInput()
                     {
                         EntityType = entitytype,
                         AppId = appId,
@@ -93,12 +93,12 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                         PPI = ppi,
                         LanguageCode = languageCode
                     };
-                    exportBuiltupRFQBusinessTransaction.Execute();
+                    exportBusinessTransaction.Execute();
 
                     // Output text is XML-escaped before it is written, so a file name with "<" or
                     // "&" keeps the stored content well-formed.
-                    string content = string.Format("<ContentData><ExportedFileId>{0}</ExportedFileId><ExportedFileName>{1}</ExportedFileName></ContentData>", exportBuiltupRFQBusinessTransaction.Output.ExportedFileId, System.Security.SecurityElement.Escape(exportBuiltupRFQBusinessTransaction.Output.ExportedFileName));
-                    string feedback = string.Format("<FeedbackData><ErrorMessages>{0}</ErrorMessages></FeedbackData>", System.Security.SecurityElement.Escape(exportBuiltupRFQBusinessTransaction.Output.ErrorMessage));
+                    string content = string.Format("<ContentData><ExportedFileId>{0}</ExportedFileId><ExportedFileName>{1}</ExportedFileName></ContentData>", exportBusinessTransaction.Output.ExportedFileId, System.Security.SecurityElement.Escape(exportBusinessTransaction.Output.ExportedFileName));
+                    string feedback = string.Format("<FeedbackData><ErrorMessages>{0}</ErrorMessages></FeedbackData>", System.Security.SecurityElement.Escape(exportBusinessTransaction.Output.ErrorMessage));
 
                     #region Copy paths to AsyncRequest
                     // The request is always stored as Executed once the transaction returns, even
@@ -112,7 +112,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
 
                     // An unsuccessful export and an exception both produce an error report, so the
                     // outbox keeps retrying until the limit is reached.
-                    if (!exportBuiltupRFQBusinessTransaction.Output.FinishedSuccessfully)
+                    if (!exportBusinessTransaction.Output.FinishedSuccessfully)
                     {
                         string error = string.Format("Error Exporting Excel from App{0}", appId.ToString());
                         AddErrorsToDeliveryReportList(deliveryReportList, communicationAddress, error);
@@ -162,7 +162,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
             return deliveryReportList;
         }
 
-        #region SentSystemNotification
+        #region SendSystemNotification
         private void SendSystemNotification(string userCode, string companyCode, string appId)
         {
             // The alert requires the setting to be present and equal to true; an unparsable value

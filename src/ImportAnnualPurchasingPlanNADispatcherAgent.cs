@@ -235,9 +235,9 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
 
                 // The using block disposes the service client after the single call, even if that
                 // call throws.
-                using (var admininistrationServiceClient = new NextWay.Services.Community.Contracts.Administration.AdministrationServiceClient())
+                using (var administrationServiceClient = new NextWay.Services.Community.Contracts.Administration.AdministrationServiceClient())
                 {
-                    admininistrationServiceClient.SendSystemNotification(systemNotificationRequestMessage);
+                    administrationServiceClient.SendSystemNotification(systemNotificationRequestMessage);
                 }
             }
         }
