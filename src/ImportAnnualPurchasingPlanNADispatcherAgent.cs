@@ -138,7 +138,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                         // acknowledgement is reported.
                         UpdateAsyncRequest(st.Output.ErrorMessage, st.Output.SuccessMessage, st.Output.WarningMessage, entityType, asyncRequestId);
                         AddSuccessToDeliveryReportList(lstDeliveryReport, recipient, AcknowledgeTypeEnum.Immediate);
-                    };
+                    }
 
 
                 }
@@ -162,7 +162,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
                     // st is assigned before the try block, so this dispose always runs once the
                     // transaction exists, on success, failure and exception alike.
                     st?.Dispose();
-                };
+                }
             }
             return lstDeliveryReport;
         }
@@ -213,7 +213,7 @@ namespace Fenlalio.Communication.Library.ImportExportAnnualPurchasingPlanNADispa
             // Notifications are sent only when SystemNotificationEnabled is present and converts
             // to true. Any value other than "true" or "false" (case-insensitive) makes
             // Convert.ToBoolean throw a FormatException.
-            if (ConfigurationManager.AppSettings.Get("SystemNotificationEnabled") != null && Convert.ToBoolean(ConfigurationManager.AppSettings.Get("SystemNotificationEnabled")) == true)
+            if (ConfigurationManager.AppSettings.Get("SystemNotificationEnabled") != null && Convert.ToBoolean(ConfigurationManager.AppSettings.Get("SystemNotificationEnabled")))
             {
                 // The notification is sent as the system user and company from CommonSettings, not
                 // as the user who requested the import.
